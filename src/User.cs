@@ -1,5 +1,3 @@
-using SyraVan.Custom_Components;
-using SyraVan.Views.StudentLesson;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;

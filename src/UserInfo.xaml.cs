@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Linq;
 using System.Runtime.CompilerServices;
 
-using SyraVan.Services;
 
 using Plugin.SecureStorage;
 
