@@ -5,6 +5,7 @@ using Plugin.SecureStorage;
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace SyraVan
@@ -17,6 +18,10 @@ namespace SyraVan
     {
         public static string EndPoint { get; set; }
         public static string Token { get; set; }
+
+        // One request at a time, answered in the order of the calls: the user's courses are
+        // loaded before the presences that are added to them.
+        static readonly SemaphoreSlim oneAtATime = new SemaphoreSlim(1);
 
         const string courseFields = "id name total_time subject { name type }";
         const string eventFields = "id name start_timestamp end_timestamp event_code course { " + courseFields + " }";
@@ -39,6 +44,7 @@ namespace SyraVan
         /// </summary>
         private static async Task<MyTuple<T>> send<T>(string query, object variables, Func<JToken, T> convert)
         {
+            await oneAtATime.WaitAsync();
             try
             {
                 var client = new GraphQLHttpClient(Environment.GetEnvironmentVariable("MAIA_ENDPOINT") ?? EndPoint);
@@ -52,6 +58,10 @@ namespace SyraVan
             catch (Exception e)
             {
                 return new MyTuple<T> { Error = e.Message };
+            }
+            finally
+            {
+                oneAtATime.Release();
             }
         }
 

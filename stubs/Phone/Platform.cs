@@ -40,6 +40,13 @@ namespace Phone
         protected override void DisableTimer() => timer?.Dispose();
     }
 
+    class PhoneInfo : DeviceInfo
+    {
+        public override Size PixelScreenSize => new Size(360, 640);
+        public override Size ScaledScreenSize => PixelScreenSize;
+        public override double ScalingFactor => 1;
+    }
+
     class SystemResources : ISystemResourcesProvider
     {
         public IResourceDictionary GetSystemResources() => new ResourceDictionary();

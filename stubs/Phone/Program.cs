@@ -36,11 +36,12 @@ namespace Phone
             SynchronizationContext.SetSynchronizationContext(queue);
             services = new PlatformServices(queue);
             Device.PlatformServices = services;
+            Device.Info = new PhoneInfo();
             DependencyService.Register<ISystemResourcesProvider, SystemResources>();
             MessagingCenter.Subscribe<Page, AlertArguments>(queue, Page.AlertSignalName, (page, args) => queue.Work.Add(() =>
             {
                 dialogs.Add(args);
-                Console.WriteLine($"ALERT: {args.Title}: {args.Message} [{args.Accept}{(args.Cancel == null ? "" : "/" + args.Cancel)}]");
+                Console.WriteLine($"ALERT: {args.Title}: {args.Message} [{string.Join("/", new[] { args.Accept, args.Cancel }.Where(b => b != null))}]");
             }));
             MessagingCenter.Subscribe<Page, ActionSheetArguments>(queue, Page.ActionSheetSignalName, (page, args) => queue.Work.Add(() =>
             {
@@ -75,7 +76,7 @@ namespace Phone
                 }
                 if (app == null || (DateTime.Now - lastWork).TotalMilliseconds < 150 || GraphQLHttpClient.Pending > 0 || DateTime.Now < waitUntil)
                     continue;
-                layout(top());
+                run(() => layout(top()));
                 if (queue.Work.Count > 0)
                     continue;
                 if (!prompted)
@@ -208,7 +209,7 @@ namespace Phone
         static string describe(VisualElement element, Dictionary<object, string> map)
         {
             string name = map.TryGetValue(element, out string n) ? n + " " : "";
-            string state = element.IsEnabled ? "" : " (disabled)";
+            string state = enabled(element) ? "" : " (disabled)";
             switch (element)
             {
                 case Label label:
@@ -258,6 +259,12 @@ namespace Phone
             return list.FirstOrDefault(e => map.TryGetValue(e, out string name) && name == key)
                 ?? throw new ArgumentException("no element " + key + " on the screen");
         }
+
+        /// <summary>
+        /// As a renderer does, an element inside a disabled layout is disabled too.
+        /// </summary>
+        static bool enabled(Element element) =>
+            element == null || (!(element is VisualElement visual) || visual.IsEnabled) && enabled(element.Parent);
 
         static void focus(Entry entry, bool focused) =>
             ((IElementController)entry).SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, focused);
@@ -319,7 +326,7 @@ namespace Phone
 
         static void tap(VisualElement element, int row)
         {
-            if (!element.IsEnabled)
+            if (!enabled(element))
             {
                 Console.WriteLine("disabled");
                 return;

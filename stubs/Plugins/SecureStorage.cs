@@ -14,7 +14,7 @@ namespace Plugin.SecureStorage
 
     public class SecureStorage
     {
-        private readonly string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SyraVan", "securestorage.json");
+        private readonly string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "SyraVan", "securestorage.json");
 
         private Dictionary<string, string> read() => File.Exists(path)
             ? JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(path))
