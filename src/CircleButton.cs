@@ -8,8 +8,8 @@ namespace SyraVan
     /// </summary>
     public class CircleButton : IconButton
     {
-        public static readonly BindableProperty IsPrimaryProperty = BindableProperty.Create(nameof(IsPrimary), typeof(bool), typeof(CircleButton), true, propertyChanged: recolor);
-        public static readonly BindableProperty IsActiveProperty = BindableProperty.Create(nameof(IsActive), typeof(bool), typeof(CircleButton), true, propertyChanged: recolor);
+        public static readonly BindableProperty IsPrimaryProperty = MyButton.IsPrimaryProperty;
+        public static readonly BindableProperty IsActiveProperty = MyButton.IsActiveProperty;
 
         public bool IsPrimary
         {
@@ -25,13 +25,7 @@ namespace SyraVan
         public CircleButton()
         {
             CornerRadius = 25;
-            MyButton.Recolor(this, IsPrimary, IsActive);
-        }
-
-        private static void recolor(BindableObject bindable, object oldvalue, object newvalue)
-        {
-            var button = (CircleButton)bindable;
-            MyButton.Recolor(button, button.IsPrimary, button.IsActive);
+            MyButton.Recolor(this);
         }
     }
 }

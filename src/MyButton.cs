@@ -24,23 +24,22 @@ namespace SyraVan
 
         public MyButton()
         {
-            Recolor(this, IsPrimary, IsActive);
+            Recolor(this);
         }
 
-        private static void recolor(BindableObject bindable, object oldvalue, object newvalue)
-        {
-            var button = (MyButton)bindable;
-            Recolor(button, button.IsPrimary, button.IsActive);
-        }
+        private static void recolor(BindableObject bindable, object oldvalue, object newvalue) => Recolor((Button)bindable);
 
-        internal static void Recolor(Button button, bool isPrimary, bool isActive)
+        /// <summary>
+        /// Also colours CircleButton, which shares these two properties.
+        /// </summary>
+        internal static void Recolor(Button button)
         {
-            if (!isActive)
+            if (!(bool)button.GetValue(IsActiveProperty))
             {
                 button.BackgroundColor = Variables.ColorInactive.ToFormsColor();
                 button.TextColor = Variables.ColorInactiveText.ToFormsColor();
             }
-            else if (isPrimary)
+            else if ((bool)button.GetValue(IsPrimaryProperty))
             {
                 button.BackgroundColor = Variables.PrimaryColor.ToFormsColor();
                 button.TextColor = Variables.PrimaryTextColor.ToFormsColor();
