@@ -22,7 +22,21 @@ namespace ZXing.Net.Mobile.Forms
         public delegate void ScanResultDelegate(Result result);
         public event ScanResultDelegate OnScanResult;
 
-        public bool IsScanning { get; set; }
+        private bool isScanning;
+
+        /// <summary>
+        /// The camera running; starting it starts the analysis of its frames too.
+        /// </summary>
+        public bool IsScanning
+        {
+            get { return isScanning; }
+            set
+            {
+                isScanning = value;
+                if (value)
+                    IsAnalyzing = true;
+            }
+        }
         public bool IsAnalyzing { get; set; } = true;
         public MobileBarcodeScanningOptions Options { get; set; } = new MobileBarcodeScanningOptions();
 

@@ -172,7 +172,9 @@ namespace SyraVan.Tests
             Assert.Contains("camera scanner scanning", screen);
             Assert.Contains("Scannerizza il QR della lezione", screen);
             Assert.Contains("Sei già registrato a questa lezione", phone.Do("scan " + Phone.Qr("{\"event_id\":1,\"event_code\":\"SCR-0510\"}")));
-            Assert.Contains("== Home", phone.Do("answer OK", "tap addButton", "tap CancelButton", "show"));
+            // Reopened in the same run, the scanner reads again.
+            Assert.Contains("Quasi fatto...", phone.Do("answer OK", "tap addButton", "scan " + Phone.Qr("{\"event_id\":2,\"event_code\":\"SCR-1210\"}"), "show"));
+            Assert.Contains("== Home", phone.Do("tap CancelButton", "show"));
         }
 
         [Fact]
