@@ -59,7 +59,7 @@ namespace SyraVan
 
         public event PropertyChangedEventHandler PropertyChanged;
         protected void OnPropertyChanged([CallerMemberName] string name = null) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
-        public bool Equals(Course other) => this.Id == other.Id;
+        public bool Equals(Course other) => other != null && this.Id == other.Id;
         public static implicit operator Course(JObject t)
         {
             // Returns null when "id" is missing or empty.

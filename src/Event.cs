@@ -39,6 +39,6 @@ namespace SyraVan
         /// <summary>
         /// Two events are equal when their Id matches, whatever their other fields hold.
         /// </summary>
-        public bool Equals(Event other) => Id.Equals(other.Id);
+        public bool Equals(Event other) => other != null && Id.Equals(other.Id);
     }
 }

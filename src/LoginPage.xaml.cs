@@ -59,14 +59,14 @@ namespace SyraVan
             string username = txtUser.Text;
             string password = txtPassword.Text;
 
-            if (string.IsNullOrEmpty(username) || string.IsNullOrEmpty(password))
+            if (string.IsNullOrEmpty(username) || string.IsNullOrEmpty(password) || selYear.SelectedIndex < 0)
             {
                 frmLogin.IsEnabled = true;
                 return;    
             }
 
-            // Years is only filled by the server picker handler; pressing the button before that
-            // completes, or with no year selected, fails on the index.
+            // Years is only filled by the server picker handler; with no year selected (none loaded
+            // yet, or an empty list) nothing is sent, as with an empty field.
             MAIAInterface.DataExecution(MAIAInterface.authenticate(username, password, Years[selYear.SelectedIndex].Id),
                 delegate (bool result)
                 {
@@ -181,8 +181,10 @@ namespace SyraVan
                 {
                     // A null user means the saved token is no longer accepted; setting the server
                     // picker to index 0 reloads the years and leaves the form for a manual login.
+                    // The form is enabled first: if the index is already 0 no event fires.
                     if (user == null)
                     {
+                        frmLogin.IsEnabled = true;
                         selAPI.SelectedIndex = 0;
                         return;
                     }
@@ -191,13 +193,13 @@ namespace SyraVan
                     var tasks = new Task<bool>[] { user.getEnrollments(), user.getCanEnroll(), user.getPresences() };
 
                     // Each successful fetch adds 0.2 to the 0.2 already shown, so three successes
-                    // reach 0.8 and the final 0.1 brings the bar to 0.9; these increments touch
-                    // the bar from background continuations.
+                    // reach 0.8 and the final 0.1 brings the bar to 0.9; the continuations run in
+                    // the background, so each increment is marshalled to the main thread.
                     foreach (var task in tasks)
                         task.ContinueWith((Task<bool> t) =>
                         {
                             if (t.Result)
-                                loadingBar.Progress += 0.2;
+                                Device.BeginInvokeOnMainThread(() => { loadingBar.Progress += 0.2; });
                         });
 
                     // This continuation runs off the main thread; only progress and picker changes

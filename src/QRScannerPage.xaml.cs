@@ -112,6 +112,7 @@ namespace SyraVan {
 
         }
         protected virtual void tellAlreadySigned () {
+            RetryTimer.Stop ();
             scanner.IsScanning = false;
             Device.BeginInvokeOnMainThread (async () => {
                 await DisplayAlert ("Attenzione!", "Sei già registrato a questa lezione", "OK");

@@ -174,7 +174,10 @@ namespace SyraVan
             return MAIAInterface.DataExecution(MAIAInterface.getPresences(), 
                 delegate (ObservableCollection<Event> presences)
                 {
-                    Presences.Clear();
+                    // Removed one by one, not cleared: a Reset carries no OldItems, so Progress and
+                    // the courses' events would keep the old presences.
+                    while (Presences.Count > 0)
+                        Presences.RemoveAt(Presences.Count - 1);
                     foreach (var p in presences)
                         SortedInsertInCollection(Presences, p);
                 }, null);
@@ -307,7 +310,7 @@ namespace SyraVan
                 for (int i = 0; i < presenceCourse.Count; i++)
                 {
                     if (!Presences.Contains(presenceCourse[i]))
-                        Presences.Add(presenceCourse[i]);
+                        SortedInsertInCollection(Presences, presenceCourse[i]);
                 }
             }
         }

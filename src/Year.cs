@@ -33,7 +33,7 @@ namespace SyraVan
         /// </summary>
         public bool Equals(Year other)
         {
-            return this.Id == other.Id;
+            return other != null && this.Id == other.Id;
         }
     }
 }

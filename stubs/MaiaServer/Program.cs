@@ -1,7 +1,7 @@
 // Stand-in for the MAIA GraphQL server (graphql-server.php), which cannot be had here. It answers
 // on 127.0.0.1 the queries and mutations that the app's MAIAInterface sends, by their top field,
 // from the data in data.json, read at start and kept in memory for the run.
-// Start: dotnet run --project stubs/MaiaServer [PORT]   (default port 8080)
+// Start: dotnet run --project stubs/MaiaServer [PORT] [DATA.json]   (default port 8080, data.json)
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -14,7 +14,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 int port = args.Length > 0 ? int.Parse(args[0]) : 8080;
-var maia = new Maia(JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data.json"))));
+var maia = new Maia(JObject.Parse(File.ReadAllText(args.Length > 1 ? args[1] : Path.Combine(AppContext.BaseDirectory, "data.json"))));
 var listener = new HttpListener();
 listener.Prefixes.Add($"http://127.0.0.1:{port}/");
 listener.Start();

@@ -65,6 +65,18 @@ namespace SyraVan.Tests
             Assert.DoesNotContain("ALERT", screen);
             Assert.Contains("ALERT: Errore: Autenticazione fallita", phone.Do("type txtPassword sbagliata", "tap btnAuthenticate"));
             Assert.Matches(@"layout MainContent moved by -\d+", phone.Do("answer OK", "focus txtPassword", "show"));
+
+            // A server with no academic year: no year chosen is an empty field too.
+            var data = JObject.Parse(File.ReadAllText(Path.Combine(Program.Root, "stubs", "MaiaServer", "data.json")));
+            data["academic_years"] = new JArray();
+            string file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "data.json");
+            File.WriteAllText(file, data.ToString());
+            using var noYears = new MaiaServer(MaiaServer.FreePort(), file);
+            using var noYear = Phone.Start(noYears);
+            screen = noYear.Do("type txtUser mrossi", "type txtPassword studente", "tap btnAuthenticate", "show");
+            Assert.Contains("picker selYear  = none", screen);
+            Assert.DoesNotContain("exception", screen);
+            Assert.DoesNotContain("disabled", screen);
         }
 
         [Fact]

@@ -93,7 +93,7 @@ namespace SyraVan.Tests
         public int Port { get; }
         public string EndPoint => $"http://127.0.0.1:{Port}/graphql-server.php";
 
-        public MaiaServer(int port) : base("MaiaServer", port.ToString())
+        public MaiaServer(int port, string data = "") : base("MaiaServer", $"{port} {data}")
         {
             Port = port;
             ReadUntil("MAIA server");
