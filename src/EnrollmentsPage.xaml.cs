@@ -70,7 +70,7 @@ namespace SyraVan
             {
                 // iOS pushes the details onto the navigation stack; other platforms show them
                 // modally.
-                if (Device.RuntimePlatform == "iOS")
+                if (Device.RuntimePlatform == Device.iOS)
                 {
                     await Navigation.PushAsync(new CoursePage { CurrentCourse = course });
                 }

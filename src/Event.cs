@@ -28,7 +28,7 @@ namespace SyraVan
             StartTime = DateTime.Parse((string)t.GetValue("start_timestamp")),
             EndTime = DateTime.Parse((string)t.GetValue("end_timestamp")),
             EventCode = (string)t.GetValue("event_code"),
-            Course = (Course)t.GetValue("course")
+            Course = t.GetValue("course")
         };
 
         /// <summary>

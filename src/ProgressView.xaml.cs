@@ -113,8 +113,6 @@ namespace SyraVan
         }
         private SKPoint getAbsoluteArcPoint(float progress)
         {
-            int empty_angle = 360 - arc_width;
-            int arc_starting_position = 90 + empty_angle / 2;
             // Progress 0 maps to 135 degrees and 1 maps to 405, which is the arc end. With radius
             // 320 and progress 0, x and y truncate to -226 and 226.
             int x = (int)(radius * Math.Cos((arc_starting_position + arc_width * progress) * Math.PI / 180));
@@ -266,7 +264,7 @@ namespace SyraVan
             mid_point = new SKPoint(true_width / 2, true_height / 2);
             canvas.Clear();
             SKPath path = new SKPath();
-            float radio_text;
+            float text_width;
             float text_size = radius / 4;
             // Text runs on a circle just outside the ring. With radius 320, the text size is 80
             // and r is 340.
@@ -295,18 +293,18 @@ namespace SyraVan
             // en-US keeps the decimal point a period whatever the device culture, and F1 shows one
             // decimal.
             label = "-" + remaining.ToString("F1", new CultureInfo("en-US"));
-            radio_text = paint.MeasureText(label);
-            canvas.DrawTextOnPath(label, path, offset - radio_text / 4, 0, paint);
+            text_width = paint.MeasureText(label);
+            canvas.DrawTextOnPath(label, path, offset - text_width / 4, 0, paint);
 
 
             label = done.ToString("F1", new CultureInfo("en-US"));
-            radio_text = paint.MeasureText(label);
-            canvas.DrawTextOnPath(label, path, 5 * offset - radio_text / 4, 0, paint);
+            text_width = paint.MeasureText(label);
+            canvas.DrawTextOnPath(label, path, 5 * offset - text_width / 4, 0, paint);
 
 
             label = Math.Min(100.0, Progress * 100.0).ToString("F1", new CultureInfo("en-US")) + "%";
-            radio_text = paint.MeasureText(label);
-            canvas.DrawTextOnPath(label, path, 9 * offset - radio_text / 4, 0, paint);
+            text_width = paint.MeasureText(label);
+            canvas.DrawTextOnPath(label, path, 9 * offset - text_width / 4, 0, paint);
         }
         /// <summary>
         /// Only one side button is active at a time, and the value passed to SelectedText picks the

@@ -165,7 +165,7 @@ namespace SyraVan
 
         public static implicit operator User(JToken t)
         {
-            return (User)t.ToObject<JObject>();
+            return t.ToObject<JObject>();
         }
 
 
@@ -286,8 +286,7 @@ namespace SyraVan
         // Utilizzabili solo dalla schermata del corso
         private async Task refreshSingleCourse(Course course)
         {
-            var (presencesArray, error) = await MAIAInterface.getPresences(course.Id);
-            ObservableCollection<Event> presenceCourse = presencesArray;
+            var (presenceCourse, error) = await MAIAInterface.getPresences(course.Id);
             // Only a successful fetch touches Presences. Otherwise the local list is left as it
             // was.
             if (error == "")

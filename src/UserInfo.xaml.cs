@@ -93,7 +93,7 @@ namespace SyraVan
 
             // The list row is sized for one more row than there are items, e.g. 50 * (8 + 1) = 450
             // for the eight rows.
-            mainGrid.RowDefinitions[0].Height = (50 * (set.Count + 1));
+            mainGrid.RowDefinitions[0].Height = (listView.RowHeight * (set.Count + 1));
         }
 
         /// <summary>

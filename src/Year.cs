@@ -24,7 +24,7 @@ namespace SyraVan
         /// </summary>
         public static implicit operator Year(JToken t)
         {
-            return (Year)t.ToObject<JObject>();
+            return t.ToObject<JObject>();
         }
 
         /// <summary>
