@@ -15,7 +15,7 @@ namespace SyraVan.Tests
     public class LoginJobTests
     {
         [Fact]
-        public void Job01_StartPushesTheLoginPageOverHome()
+        public void StartPushesTheLoginPageOverHome()
         {
             using var server = new MaiaServer(MaiaServer.FreePort());
             using var phone = Phone.Start(server);
@@ -24,7 +24,7 @@ namespace SyraVan.Tests
         }
 
         [Fact]
-        public void Job02_YearsLoadWithTheLastChosen()
+        public void YearsLoadWithTheLastChosen()
         {
             using var server = new MaiaServer(MaiaServer.FreePort());
             using var phone = Phone.Start(server);
@@ -32,7 +32,7 @@ namespace SyraVan.Tests
         }
 
         [Fact]
-        public void Job02_UnreachableServerAlertsAndTriesAgain()
+        public void UnreachableServerAlertsAndTriesAgain()
         {
             int port = MaiaServer.FreePort();
             using var phone = new Phone($"http://127.0.0.1:{port}/graphql-server.php", Directory.CreateTempSubdirectory().FullName);
@@ -43,7 +43,7 @@ namespace SyraVan.Tests
         }
 
         [Fact]
-        public void Job03_LogInShowsHomeAndSavesTheSession()
+        public void LogInShowsHomeAndSavesTheSession()
         {
             using var server = new MaiaServer(MaiaServer.FreePort());
             using var phone = Phone.Start(server);
@@ -56,7 +56,7 @@ namespace SyraVan.Tests
         }
 
         [Fact]
-        public void Job03_EmptyFieldWrongPasswordAndFocus()
+        public void EmptyFieldWrongPasswordAndFocus()
         {
             using var server = new MaiaServer(MaiaServer.FreePort());
             using var phone = Phone.Start(server);
@@ -80,7 +80,7 @@ namespace SyraVan.Tests
         }
 
         [Fact]
-        public void Job04_SavedSessionGoesHomeUntilTheServerForgetsIt()
+        public void SavedSessionGoesHomeUntilTheServerForgetsIt()
         {
             string storage;
             using (var server = new MaiaServer(MaiaServer.FreePort()))
@@ -101,7 +101,7 @@ namespace SyraVan.Tests
         }
 
         [Fact]
-        public void Job05_ServerChoiceWhereTheLocalServerResolves()
+        public void ServerChoiceWhereTheLocalServerResolves()
         {
             string hosts = Path.Combine(Directory.CreateTempSubdirectory().FullName, "hosts");
             File.WriteAllText(hosts, "127.0.0.1 localhost\n127.0.0.1 local-server.example\n");
@@ -115,7 +115,7 @@ namespace SyraVan.Tests
         }
 
         [Fact]
-        public void Job06_BackTwiceWithinTwoSecondsClosesTheLoginPage()
+        public void BackTwiceWithinTwoSecondsClosesTheLoginPage()
         {
             using var server = new MaiaServer(MaiaServer.FreePort());
             using var phone = Phone.Start(server);
@@ -139,7 +139,7 @@ namespace SyraVan.Tests
         }
 
         [Fact]
-        public void Job07_RingArcAndLabelTurns()
+        public void RingArcAndLabelTurns()
         {
             using var server = new MaiaServer(MaiaServer.FreePort());
             using var phone = Phone.Start(server);
@@ -160,7 +160,7 @@ namespace SyraVan.Tests
         }
 
         [Fact]
-        public void Job08_SignAttendanceWithTheRegistrationCode()
+        public void SignAttendanceWithTheRegistrationCode()
         {
             using var server = new MaiaServer(MaiaServer.FreePort());
             using var phone = Phone.Start(server);
@@ -175,7 +175,7 @@ namespace SyraVan.Tests
         }
 
         [Fact]
-        public void Job08_OtherCodesAlreadySignedAndCancel()
+        public void OtherCodesAlreadySignedAndCancel()
         {
             using var server = new MaiaServer(MaiaServer.FreePort());
             using var phone = Phone.Start(server);
@@ -190,7 +190,7 @@ namespace SyraVan.Tests
         }
 
         [Fact]
-        public void Job08_LevelAboveOneIsSignedAtOnce()
+        public void LevelAboveOneIsSignedAtOnce()
         {
             using var server = new MaiaServer(MaiaServer.FreePort());
             using var phone = Phone.Start(server);
@@ -200,7 +200,7 @@ namespace SyraVan.Tests
         }
 
         [Fact]
-        public void Job08_NoRegistrationCodeWithinTenSeconds()
+        public void NoRegistrationCodeWithinTenSeconds()
         {
             using var server = new MaiaServer(MaiaServer.FreePort());
             using var phone = Phone.Start(server);
@@ -210,7 +210,7 @@ namespace SyraVan.Tests
         }
 
         [Fact]
-        public void Job09_MealCheckIn()
+        public void MealCheckIn()
         {
             using var server = new MaiaServer(MaiaServer.FreePort());
             using var phone = Phone.Start(server);
@@ -230,7 +230,7 @@ namespace SyraVan.Tests
     public class CourseAndUserJobTests
     {
         [Fact]
-        public void Job10_EnrolInAnOpenCourse()
+        public void EnrolInAnOpenCourse()
         {
             using var server = new MaiaServer(MaiaServer.FreePort());
             using var phone = Phone.Start(server);
@@ -247,7 +247,7 @@ namespace SyraVan.Tests
         }
 
         [Fact]
-        public void Job10_RefusedEnrolment()
+        public void RefusedEnrolment()
         {
             using var server = new MaiaServer(MaiaServer.FreePort());
             using var phone = Phone.Start(server);
@@ -264,7 +264,7 @@ namespace SyraVan.Tests
         }
 
         [Fact]
-        public void Job11_CourseEventsAndUnenrol()
+        public void CourseEventsAndUnenrol()
         {
             using var server = new MaiaServer(MaiaServer.FreePort());
             using var phone = Phone.Start(server);
@@ -279,7 +279,7 @@ namespace SyraVan.Tests
         }
 
         [Fact]
-        public void Job12_EditNicknameAndSave()
+        public void EditNicknameAndSave()
         {
             using var server = new MaiaServer(MaiaServer.FreePort());
             using var phone = Phone.Start(server);
@@ -300,7 +300,7 @@ namespace SyraVan.Tests
         }
 
         [Fact]
-        public void Job13_Logout()
+        public void Logout()
         {
             using var server = new MaiaServer(MaiaServer.FreePort());
             using var phone = Phone.Start(server);
